@@ -1,0 +1,23 @@
+namespace DeadGround.Upgrades;
+
+/// <summary>
+/// The closed set of special behaviours. Effects are not boolean flags but composable behaviour
+/// components with event hooks; new mechanics are additions here, never rewrites (C-005, Q-026, Q-030).
+/// </summary>
+public enum EffectId
+{
+    EchoRepeat,
+    ExplodeOnHit,
+    LifestealOnKill,
+    ChainToNearby,
+    HealthCostPerShot,
+    PulseAroundPlayer,
+    SplitOnHit,
+    EmpowerAfterHit,
+    EscalateOnWaveCleared,
+    ResetEscalation,
+    HealOnWaveCleared,
+    ImmuneToContactAtSpeed,
+    BurstOnDodgeEnd,
+    ReviveOnLethalHit,
+}

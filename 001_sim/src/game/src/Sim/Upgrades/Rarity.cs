@@ -1,0 +1,9 @@
+namespace DeadGround.Upgrades;
+
+public enum Rarity
+{
+    Common,
+    Rare,
+    Epic,
+    Legendary,
+}

@@ -1,0 +1,54 @@
+using DeadGround.Core;
+
+namespace DeadGround.Run;
+
+public sealed class SimConfig
+{
+    public static readonly SimConfig Default = new();
+
+    public float PlayerRadius { get; init; } = 12f;
+    public float PlayerMaxHealth { get; init; } = 100f;
+    public float MoveSpeed { get; init; } = 200f;
+    public float AccelerationSeconds { get; init; } = 0.06f;
+    public float DecelerationSeconds { get; init; } = 0.06f;
+    public float HitInvulnerableSeconds { get; init; } = 0.6f;
+    public float DodgeDistance { get; init; } = 120f;
+    public float DodgeDurationSeconds { get; init; } = 0.25f;
+    public float DodgeInvulnerableSeconds { get; init; } = 0.18f;
+    public float DodgeCooldownSeconds { get; init; } = 3f;
+    public float ProjectileRadius { get; init; } = 3f;
+    public float EnemySeparationSpeed { get; init; } = 60f;
+    public float KnockbackSpeed { get; init; } = 140f;
+    public float KnockbackDecaySeconds { get; init; } = 0.12f;
+    public float PickupRadius { get; init; } = 60f;
+    public float GemAttractSpeed { get; init; } = 320f;
+    public float GemCollectRadius { get; init; } = 14f;
+    public int GemCapacity { get; init; } = 1024;
+    public float FanSpreadRadians { get; init; } = 0.14f;
+    public float HashCellSize { get; init; } = 64f;
+    public int EnemyCapacity { get; init; } = 400;
+    public int ProjectileCapacity { get; init; } = 2048;
+    public int ShellCapacity { get; init; } = 256;
+
+    public int DodgeDurationTicks { get; }
+    public int DodgeInvulnerableTicks { get; }
+    public int DodgeCooldownTicks { get; }
+    public int HitInvulnerableTicks { get; }
+    public float AccelerationFraction { get; }
+    public float DecelerationFraction { get; }
+    public float KnockbackDecayFraction { get; }
+
+    public SimConfig()
+    {
+        AccelerationFraction = ApproachFraction(AccelerationSeconds);
+        DecelerationFraction = ApproachFraction(DecelerationSeconds);
+        KnockbackDecayFraction = ApproachFraction(KnockbackDecaySeconds);
+        DodgeDurationTicks = Ticks.FromSeconds(DodgeDurationSeconds).Value;
+        DodgeInvulnerableTicks = Ticks.FromSeconds(DodgeInvulnerableSeconds).Value;
+        DodgeCooldownTicks = Ticks.FromSeconds(DodgeCooldownSeconds).Value;
+        HitInvulnerableTicks = Ticks.FromSeconds(HitInvulnerableSeconds).Value;
+    }
+
+    private static float ApproachFraction(float settleSeconds) =>
+        settleSeconds <= 0f ? 1f : 1f - DeterministicMath.Exp(-(1f / 60f) / (settleSeconds / 3f));
+}
