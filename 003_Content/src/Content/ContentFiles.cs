@@ -12,7 +12,7 @@ public static class ContentFiles
 {
     public const string DirectoryName = "data";
 
-    private static readonly string[] Files =
+    internal static readonly string[] Files =
     {
         "upgrades", "progression", "enemies",
         "director", "weapons", "arenas", "bosses",

@@ -397,7 +397,7 @@ public sealed partial class Sim
 
         var at = ClampToArena(target, 0f);
         var flight = flightSpeed
-            ? Math.Max(1, (int)MathF.Round((at - from).Length / MathF.Max(tuning.SeedSpeed, 1f) * Ticks.Hz))
+            ? Math.Max(1, (int)MathF.Round((at - from).Length / MathF.Max(tuning.SeedSpeed, 1f) * Ticks.PerSecond))
             : Math.Max(1, flightTicks);
 
         var slot = _podCount++;
@@ -486,7 +486,7 @@ public sealed partial class Sim
         }
 
         var per = _boss.PhaseTwo ? tuning.HazardDamageTwo : tuning.HazardDamage;
-        HurtPlayer(per * HazardBeatTicks * Ticks.Seconds,
+        HurtPlayer(per * HazardBeatTicks * Ticks.Dt,
             _boss.Index >= 0 ? _enemies.Type[_boss.Index] : -1, DamageKind.Blast, false);
     }
 
@@ -610,7 +610,7 @@ public sealed partial class Sim
         if (action == BossAction.Lunge)
         {
             var tuning = _content.Bosses[_boss.Def].Tuning;
-            return facing * (tuning.LungeDistance / (_boss.ActionTicks * Ticks.Seconds));
+            return facing * (tuning.LungeDistance / (_boss.ActionTicks * Ticks.Dt));
         }
 
         return Vec2.Zero;
@@ -624,7 +624,7 @@ public sealed partial class Sim
 
         if (_boss.Action == BossAction.Lunge)
         {
-            var lifted = _boss.Locked * (tuning.LungeDistance / (_boss.ActionTicks * Ticks.Seconds));
+            var lifted = _boss.Locked * (tuning.LungeDistance / (_boss.ActionTicks * Ticks.Dt));
             if (_boss.ActionLeft <= 0)
             {
                 _boss.Action = BossAction.None;
@@ -635,7 +635,7 @@ public sealed partial class Sim
 
         if (_boss.Action == BossAction.Strike)
         {
-            var run = _boss.Locked * (tuning.DashDistance / (_boss.ActionTicks * Ticks.Seconds));
+            var run = _boss.Locked * (tuning.DashDistance / (_boss.ActionTicks * Ticks.Dt));
             if (_boss.ActionLeft <= 0)
             {
                 EndStrike(index, tuning);
@@ -947,7 +947,7 @@ public sealed partial class Sim
         }
 
         var length = MathF.Max(_config.KnockbackDecayFraction, 1e-4f);
-        _playerKnockback += direction * (units * length / Ticks.Seconds);
+        _playerKnockback += direction * (units * length / Ticks.Dt);
     }
 
     // A boss's reward: a legendary deal, drawn on the boss stream.

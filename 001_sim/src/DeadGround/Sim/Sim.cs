@@ -681,7 +681,7 @@ public sealed partial class Sim
     [HotPath]
     private void LifestealOnKill(in EffectParams parameters)
     {
-        if (Tick - _healWindowStart >= Ticks.Hz)
+        if (Tick - _healWindowStart >= Ticks.PerSecond)
         {
             _healWindowStart = Tick;
             _healedThisWindow = 0f;
@@ -717,7 +717,7 @@ public sealed partial class Sim
             }
 
             var to = _enemies.Position[next];
-            Emit(SimEventKind.ChainLinked, at, (to - at).Normalized(default), damage);
+            Emit(SimEventKind.Chained, at, (to - at).Normalized(default), damage);
             HurtEnemy(next, damage, Vec2.Zero);
             previous = next;
             at = to;
@@ -826,7 +826,7 @@ public sealed partial class Sim
 
         // How far a unit of knockback carries before it decays away, so the
         // push is given in distance.
-        var carry = _config.KnockbackSpeed * Ticks.Seconds / MathF.Max(_config.KnockbackDecayFraction, 1e-4f);
+        var carry = _config.KnockbackSpeed * Ticks.Dt / MathF.Max(_config.KnockbackDecayFraction, 1e-4f);
         var push = parameters.P2 / MathF.Max(carry, 1e-4f);
 
         Emit(SimEventKind.Explosion, _playerPosition, Vec2.Zero, radius);
@@ -881,7 +881,7 @@ public sealed partial class Sim
             }
             else if (distanceSquared <= pickupSquared)
             {
-                _gems.Position[i] += toPlayer.Normalized(default) * _config.GemAttractSpeed * Ticks.Seconds;
+                _gems.Position[i] += toPlayer.Normalized(default) * _config.GemAttractSpeed * Ticks.Dt;
             }
         }
     }
@@ -943,7 +943,7 @@ public sealed partial class Sim
     private void RecomputeStats()
     {
         _stats.Recompute(CollectionsMarshal.AsSpan(_modifiers));
-        _fireIntervalTicks = Math.Max(1, (int)MathF.Round(Ticks.Hz / MathF.Max(_stats[Stat.FireRate], 0.01f)));
+        _fireIntervalTicks = Math.Max(1, (int)MathF.Round(Ticks.PerSecond / MathF.Max(_stats[Stat.FireRate], 0.01f)));
         _dodgeCooldownTicks = Math.Max(0, Ticks.FromSeconds(_stats[Stat.DodgeCooldown]).Value);
         _projectileLifetimeTicks = Math.Max(1, Ticks.FromSeconds(_stats[Stat.ProjectileLifetime]).Value);
         _dodgeInvulnerableTicks = Math.Clamp(Ticks.FromSeconds(_stats[Stat.DodgeInvulnerability]).Value,
@@ -1139,7 +1139,7 @@ public sealed partial class Sim
         {
             _dodgeTicksLeft--;
             dodgeEnded = _dodgeTicksLeft == 0;
-            var dodgeSpeed = _stats[Stat.DodgeDistance] / (_config.DodgeDurationTicks * Ticks.Seconds);
+            var dodgeSpeed = _stats[Stat.DodgeDistance] / (_config.DodgeDurationTicks * Ticks.Dt);
             _playerVelocity = _dodgeDirection * dodgeSpeed;
         }
         else
@@ -1151,14 +1151,14 @@ public sealed partial class Sim
             _playerVelocity = Vec2.Lerp(_playerVelocity, wanted, response);
         }
 
-        var nextPosition = ClampToArena(_playerPosition + (_playerVelocity + _playerKnockback) * Ticks.Seconds, _config.PlayerRadius);
+        var nextPosition = ClampToArena(_playerPosition + (_playerVelocity + _playerKnockback) * Ticks.Dt, _config.PlayerRadius);
         _playerKnockback = Vec2.Lerp(_playerKnockback, Vec2.Zero, _config.KnockbackDecayFraction);
 
         // Cover is the one immovable thing on the floor. Slide along it rather
         // than stop dead, so holding into it still reads as movement.
         if (_cover.PushOut(ref nextPosition, _config.PlayerRadius, _playerPosition - nextPosition))
         {
-            _playerVelocity = (nextPosition - _playerPosition) / Ticks.Seconds;
+            _playerVelocity = (nextPosition - _playerPosition) / Ticks.Dt;
         }
 
         _playerPosition = nextPosition;

@@ -105,7 +105,7 @@ public sealed partial class Sim
         for (var i = _projectiles.Count - 1; i >= 0; i--)
         {
             var previous = _projectiles.Position[i];
-            _projectiles.Position[i] = previous + _projectiles.Velocity[i] * Ticks.Seconds;
+            _projectiles.Position[i] = previous + _projectiles.Velocity[i] * Ticks.Dt;
             _projectiles.TicksLeft[i]--;
             var position = _projectiles.Position[i];
 
@@ -384,7 +384,7 @@ public sealed partial class Sim
     [HotPath]
     private Vec2 Walk(Vec2 position, Vec2 velocity, float radius)
     {
-        var step = velocity * Ticks.Seconds;
+        var step = velocity * Ticks.Dt;
         var next = ClampToArena(position + step, radius);
 
         if (!_cover.PushOut(ref next, radius, position - next))
@@ -602,7 +602,7 @@ public sealed partial class Sim
             return;
         }
 
-        Emit(SimEventKind.ShellLobbed, from, (_playerPosition - from).Normalized(default), def.Tuning.ShellDamage);
+        Emit(SimEventKind.ShellFired, from, (_playerPosition - from).Normalized(default), def.Tuning.ShellDamage);
     }
 
     // Bolts fly straight and hit the player or cover; lobbed shells burst
@@ -615,7 +615,7 @@ public sealed partial class Sim
         for (var i = _shells.Count - 1; i >= 0; i--)
         {
             var previous = _shells.Position[i];
-            _shells.Position[i] = previous + _shells.Velocity[i] * Ticks.Seconds;
+            _shells.Position[i] = previous + _shells.Velocity[i] * Ticks.Dt;
 
             if (_shells.Direct[i])
             {

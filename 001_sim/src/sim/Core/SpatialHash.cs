@@ -71,6 +71,39 @@ public sealed class SpatialHash
 		for (int i = 0; i < Count; i++) _items[_cursor[_cellOf[i]]++] = i;
 	}
 
+	/// <summary>
+	/// Writes the indices of the last <see cref="Rebuild"/> that lie inside the circle into
+	/// <paramref name="into"/>, cell by cell in row-major order, and returns how many. Stops when
+	/// the buffer is full.
+	/// </summary>
+	[HotPath]
+	public int Query(ReadOnlySpan<Vec2> positions, Vec2 centre, float radius, Span<int> into)
+	{
+		int minColumn = Math.Clamp((int)MathF.Floor((centre.X - radius) / _cellSize), 0, _columns - 1);
+		int maxColumn = Math.Clamp((int)MathF.Floor((centre.X + radius) / _cellSize), 0, _columns - 1);
+		int minRow = Math.Clamp((int)MathF.Floor((centre.Y - radius) / _cellSize), 0, _rows - 1);
+		int maxRow = Math.Clamp((int)MathF.Floor((centre.Y + radius) / _cellSize), 0, _rows - 1);
+		float radiusSquared = radius * radius;
+		int found = 0;
+
+		for (int row = minRow; row <= maxRow; row++)
+		{
+			for (int column = minColumn; column <= maxColumn; column++)
+			{
+				int cell = row * _columns + column;
+				for (int i = _cellStart[cell]; i < _cellStart[cell + 1]; i++)
+				{
+					int item = _items[i];
+					if (positions[item].DistanceSquaredTo(centre) > radiusSquared) continue;
+					if (found >= into.Length) return found;
+					into[found++] = item;
+				}
+			}
+		}
+
+		return found;
+	}
+
 	private int CellOf(Vec2 position)
 	{
 		int cx = Math.Clamp((int)MathF.Floor(position.X / _cellSize), 0, _columns - 1);

@@ -1,6 +1,5 @@
 using DeadGround.Core;
 using DeadGround.Stats;
-using DeadGround.World;
 
 namespace DeadGround.Upgrades;
 

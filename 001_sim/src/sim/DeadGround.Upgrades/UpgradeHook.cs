@@ -1,7 +1,5 @@
-using DeadGround.Arena;
 using DeadGround.Core;
 using DeadGround.Stats;
-using DeadGround.World;
 
 namespace DeadGround.Upgrades;
 

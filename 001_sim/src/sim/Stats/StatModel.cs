@@ -16,8 +16,11 @@ public sealed class StatBlock
 
     public StatBlock() => Recompute(ReadOnlySpan<Modifier>.Empty);
 
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public float this[Stat stat] => _final[(int)stat];
+    public float this[Stat stat]
+    {
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        get => _final[(int)stat];
+    }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public float BaseOf(Stat stat) => _base[(int)stat];

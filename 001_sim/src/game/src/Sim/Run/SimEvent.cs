@@ -35,4 +35,5 @@ public enum SimEventKind
     PodLanded,    // A dropping pod's 1.8 s air grace ended and it armed (payload[3] = pod slot)
     PodDestroyed, // A pod was flak-popped mid-air (payload[3] = pod slot)
     BossKilled,   // The act's boss fell: the reward puddle for Act 1 awaits collection (C-013)
+    PodHit,       // A player shot struck an armed pod without popping it yet
 }

@@ -421,29 +421,29 @@ public static partial class ContentParser
             0, 0, 0f, 0f, 0f,
 
             OrbitRadius: Number(orbit, "radius"),
-            PhaseTwoOrbitRadius: Number(orbit, "phaseTwoRadius"),
+            OrbitRadiusTwo: Number(orbit, "phaseTwoRadius"),
             OrbitBias: Number(orbit, "bias"),
 
-            DashInterval: TicksOf(dash, "intervalSeconds"),
-            DashWindup: TicksOf(dash, "windupSeconds"),
-            DashSeconds: TicksOf(dash, "seconds"),
+            DashIntervalTicks: TicksOf(dash, "intervalSeconds"),
+            DashWindupTicks: TicksOf(dash, "windupSeconds"),
+            DashTicks: TicksOf(dash, "seconds"),
             DashDistance: Number(dash, "distance"),
             DashRadius: Number(dash, "radius"),
             DashDamage: Number(dash, "damage"),
-            DashPhaseTwoDamage: Number(dash, "phaseTwoDamage"),
-            DashPhaseTwoCount: (int)Number(dash, "phaseTwoCount"),
-            DashPhaseTwoWindup: TicksOf(dash, "phaseTwoWindupSeconds"),
+            DashDamageTwo: Number(dash, "phaseTwoDamage"),
+            DashChain: (int)Number(dash, "phaseTwoCount"),
+            DashLinkWindupTicks: TicksOf(dash, "phaseTwoWindupSeconds"),
 
-            HarrierCutInterval: TicksOf(cut, "intervalSeconds"),
-            HarrierCutWindup: TicksOf(cut, "windupSeconds"),
-            HarrierCutGap: TicksOf(cut, "gapSeconds"),
-            HarrierCutArc: EnemyTuning.ArcCosine(Number(cut, "arcDegrees") * 0.5f),
-            HarrierCutRange: Number(cut, "range"),
-            HarrierCutDamage: Number(cut, "damage"),
-            HarrierCutPhaseTwoDamage: Number(cut, "phaseTwoDamage"),
+            CutIntervalTicks: TicksOf(cut, "intervalSeconds"),
+            CutWindupTicks: TicksOf(cut, "windupSeconds"),
+            CutGapTicks: TicksOf(cut, "gapSeconds"),
+            CutArcCosine: EnemyTuning.ArcCosine(Number(cut, "arcDegrees") * 0.5f),
+            CutRange: Number(cut, "range"),
+            CutDamage: Number(cut, "damage"),
+            CutDamageTwo: Number(cut, "phaseTwoDamage"),
 
-            HarrierPlantInterval: TicksOf(plant, "intervalSeconds"),
-            HarrierPlantSeconds: TicksOf(plant, "seconds"));
+            PlantIntervalTicks: TicksOf(plant, "intervalSeconds"),
+            PlantTicks: TicksOf(plant, "seconds"));
     }
 
     private static BossTuning LancerTuning(JsonElement element)
@@ -459,30 +459,30 @@ public static partial class ContentParser
             0, 0, 0f, 0f, 0f,
 
             OrbitRadius: Number(standoff, "radius"),
-            PhaseTwoOrbitRadius: Number(standoff, "phaseTwoRadius"),
+            OrbitRadiusTwo: Number(standoff, "phaseTwoRadius"),
             OrbitBias: Number(standoff, "bias"),
 
-            HarrierCutInterval: 0, HarrierCutWindup: 0, HarrierCutGap: 0,
-            HarrierCutArc: 0, HarrierCutRange: 0, HarrierCutDamage: 0, HarrierCutPhaseTwoDamage: 0,
-            HarrierPlantInterval: 0, HarrierPlantSeconds: 0,
+            CutIntervalTicks: 0, CutWindupTicks: 0, CutGapTicks: 0,
+            CutArcCosine: 0, CutRange: 0, CutDamage: 0, CutDamageTwo: 0,
+            PlantIntervalTicks: 0, PlantTicks: 0,
 
-            LancerLanceInterval: TicksOf(lance, "intervalSeconds"),
-            LancerLanceWindup: TicksOf(lance, "windupSeconds"),
-            LancerLanceRange: Number(lance, "range"),
-            LancerLanceWidth: Number(lance, "width"),
-            LancerLanceDamage: Number(lance, "damage"),
-            LancerLancePhaseTwoDamage: Number(lance, "phaseTwoDamage"),
-            LancerLancePhaseTwoSweep: TicksOf(lance, "phaseTwoSweepSeconds"),
-            LancerLancePhaseTwoSweepArc: Radians(Number(lance, "phaseTwoSweepDegrees")),
+            LanceIntervalTicks: TicksOf(lance, "intervalSeconds"),
+            LanceWindupTicks: TicksOf(lance, "windupSeconds"),
+            LanceRange: Number(lance, "range"),
+            LanceWidth: Number(lance, "width"),
+            LanceDamage: Number(lance, "damage"),
+            LanceDamageTwo: Number(lance, "phaseTwoDamage"),
+            LanceSweepTicks: TicksOf(lance, "phaseTwoSweepSeconds"),
+            LanceSweepRadians: Radians(Number(lance, "phaseTwoSweepDegrees")),
 
-            LancerPinInterval: TicksOf(pin, "intervalSeconds"),
-            LancerPinCount: (int)Number(pin, "count"),
-            LancerPinGap: TicksOf(pin, "gapSeconds"),
-            LancerPinSpeed: Number(pin, "speed"),
-            LancerPinDamage: Number(pin, "damage"),
-            LancerPinPhaseTwoDamage: Number(pin, "phaseTwoDamage"),
-            LancerPinQuiet: TicksOf(pin, "quietBeforeLanceSeconds"),
-            LancerPhaseTwoRetreatRange: Number(standoff, "phaseTwoRetreatRange"));
+            PinIntervalTicks: TicksOf(pin, "intervalSeconds"),
+            PinCount: (int)Number(pin, "count"),
+            PinGapTicks: TicksOf(pin, "gapSeconds"),
+            PinSpeed: Number(pin, "speed"),
+            PinDamage: Number(pin, "damage"),
+            PinDamageTwo: Number(pin, "phaseTwoDamage"),
+            PinQuietTicks: TicksOf(pin, "quietBeforeLanceSeconds"),
+            RetreatRange: Number(standoff, "phaseTwoRetreatRange"));
     }
 
     private static BossTuning SeederTuning(JsonElement element)
@@ -497,28 +497,28 @@ public static partial class ContentParser
             0, 0, 0, 0f, 0, 0f, 0f,
             0, 0, 0f, 0f, 0f,
 
-            SeederSeedInterval: TicksOf(seed, "intervalSeconds"),
-            SeederSeedWindup: TicksOf(seed, "windupSeconds"),
-            SeederSeedCount: (int)Number(seed, "count"),
-            SeederSeedSpread: Number(seed, "spread"),
-            SeederSeedSpeed: Number(seed, "speed"),
-            SeederSeedArm: TicksOf(seed, "armSeconds"),
-            SeederSeedHealth: Number(seed, "podHealth"),
-            SeederSeedRadius: Number(seed, "podRadius"),
-            SeederSeedBlast: Number(seed, "radius"),
-            SeederSeedDamage: Number(seed, "damage"),
-            SeederSeedPhaseTwoDamage: Number(seed, "phaseTwoDamage"),
+            SeedIntervalTicks: TicksOf(seed, "intervalSeconds"),
+            SeedWindupTicks: TicksOf(seed, "windupSeconds"),
+            SeedCount: (int)Number(seed, "count"),
+            SeedSpread: Number(seed, "spread"),
+            SeedSpeed: Number(seed, "speed"),
+            SeedArmTicks: TicksOf(seed, "armSeconds"),
+            SeedPodHealth: Number(seed, "podHealth"),
+            SeedPodRadius: Number(seed, "podRadius"),
+            SeedRadius: Number(seed, "radius"),
+            SeedDamage: Number(seed, "damage"),
+            SeedDamageTwo: Number(seed, "phaseTwoDamage"),
 
-            SeederHazardSeconds: TicksOf(hazard, "seconds"),
-            SeederHazardDps: Number(hazard, "damagePerSecond"),
-            SeederHazardPhaseTwoDps: Number(hazard, "phaseTwoDamagePerSecond"),
-            SeederPhaseTwoHazardSeconds: TicksOf(hazard, "phaseTwoSeconds"),
+            HazardTicks: TicksOf(hazard, "seconds"),
+            HazardDamage: Number(hazard, "damagePerSecond"),
+            HazardDamageTwo: Number(hazard, "phaseTwoDamagePerSecond"),
+            HazardTicksTwo: TicksOf(hazard, "phaseTwoSeconds"),
 
-            SeederCarpetInterval: TicksOf(carpet, "intervalSeconds"),
-            SeederCarpetWindup: TicksOf(carpet, "windupSeconds"),
-            SeederCarpetCount: (int)Number(carpet, "count"),
-            SeederCarpetSpacing: Number(carpet, "spacing"),
-            SeederCarpetStep: TicksOf(carpet, "stepSeconds"));
+            CarpetIntervalTicks: TicksOf(carpet, "intervalSeconds"),
+            CarpetWindupTicks: TicksOf(carpet, "windupSeconds"),
+            CarpetCount: (int)Number(carpet, "count"),
+            CarpetSpacing: Number(carpet, "spacing"),
+            CarpetStepTicks: TicksOf(carpet, "stepSeconds"));
     }
 
     private static float Radians(float degrees) => degrees * (float)(Math.PI / 180.0);
