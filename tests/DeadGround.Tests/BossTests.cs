@@ -41,10 +41,11 @@ public class BossTests
         }
 
         // One wave, the shipped boss health, and a player who can take the whole fight.
-        var content = ContentParser.Parse(Shipped.Text("upgrades"),
-            """{ "xpBase": 1e6, "xpExponent": 1, "cardsOffered": 3, "gemXpPerHealth": 0.5, "rarityWeights": [70, 25, 5, 0], "acts": [ { "waves": 1, "bossHealth": 3000 } ] }""",
-            Shipped.Text("enemies"), Shipped.Text("director"), Shipped.Text("weapons"), Shipped.Text("arenas"),
-            bosses.ToJsonString(), new SimConfig { PlayerMaxHealth = 1e5f });
+        var content = Shipped.Parse(new SimConfig { PlayerMaxHealth = 1e5f }, ("bosses", bosses.ToJsonString()),
+            ("progression", """
+                { "xpBase": 1e6, "xpExponent": 1, "cardsOffered": 3, "gemXpPerHealth": 0.5, "rarityWeights": [70, 25, 5, 0],
+                  "acts": [ { "waves": 1, "bossHealth": 3000 } ] }
+                """));
         var sim = new Sim(1, content);
         var hurt = new HashSet<float>();
 

@@ -13,37 +13,38 @@ internal static class Shipped
     public static ContentPack Pack { get; } = ContentFiles.Load(Directory);
 
     // Each act over after two waves, with a boss that falls quickly.
-    public static ContentPack ShortActs { get; } = ContentFiles.Load(Directory, overlays:
-    [
-        ContentOverlay.Parse("""
-            { "progression": { "acts": [
-                { "waves": 2, "bossHealth": 400 }, { "waves": 2, "bossHealth": 400 }, { "waves": 2, "bossHealth": 400 } ] } }
-            """, "short-acts"),
-    ]);
+    public static ContentPack ShortActs { get; } = Parse("progression", ShortActsText);
 
     public static readonly System.Text.Json.JsonDocumentOptions Comments =
         new() { CommentHandling = System.Text.Json.JsonCommentHandling.Skip };
 
     public static string Text(string file) => File.ReadAllText(Path.Combine(Directory, file + ".json"));
 
-    // The shipped files with one of them replaced, parsed as the game parses them.
-    public static ContentPack Parse(string file, string text, SimConfig? config = null)
+    private const string ShortActsText = """
+        { "xpBase": 12, "xpExponent": 1.55, "cardsOffered": 3, "gemXpPerHealth": 0.5, "rarityWeights": [70, 25, 5, 0],
+          "acts": [ { "waves": 2, "bossHealth": 400 }, { "waves": 2, "bossHealth": 400 }, { "waves": 2, "bossHealth": 400 } ] }
+        """;
+
+    // The shipped files with some of them replaced, parsed as the game parses them.
+    public static ContentPack Parse(SimConfig? config, params (string File, string Text)[] replaced)
     {
-        string Pick(string name) => name == file ? text : Text(name);
+        string Pick(string name) => replaced.Where(r => r.File == name).Select(r => r.Text).FirstOrDefault() ?? Text(name);
         return ContentParser.Parse(Pick("upgrades"), Pick("progression"), Pick("enemies"), Pick("director"),
             Pick("weapons"), Pick("arenas"), Pick("bosses"), config);
     }
 
-    // The shipped content with only the named cards in the pool, so a level-up offers just those.
-    public static ContentPack OnlyCards(params string[] ids)
+    public static ContentPack Parse(string file, string text) => Parse(null, (file, text));
+
+    // The shipped content with only the named card in the pool, so a level-up offers just that.
+    public static ContentPack OnlyCards(string id, bool shortActs = false)
     {
         var doc = JsonNode.Parse(Text("upgrades"), documentOptions: Comments)!;
         var cards = doc["upgrades"]!.AsArray();
         for (var i = cards.Count - 1; i >= 0; i--)
         {
-            if (Array.IndexOf(ids, (string)cards[i]!["id"]!) < 0) cards.RemoveAt(i);
+            if ((string)cards[i]!["id"]! != id) cards.RemoveAt(i);
         }
 
-        return Parse("upgrades", doc.ToJsonString());
+        return Parse(null, ("upgrades", doc.ToJsonString()), ("progression", shortActs ? ShortActsText : Text("progression")));
     }
 }
