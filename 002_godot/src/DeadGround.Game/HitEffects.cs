@@ -39,7 +39,7 @@ public sealed class HitEffects
         {
             switch (e.Kind)
             {
-                case Run.SimEventKind.SparkDealt:
+                case Run.SimEventKind.EnemyHurt:
                     // The same target can be struck twice in a tick; the flash
                     // reads the hardest blow, not just the last one.
                     float landed = _hits.TryGetValue(e.Target, out var existing)
@@ -47,7 +47,7 @@ public sealed class HitEffects
                         : e.Value;
                     _hits[e.Target] = new Hit(FlashTicks, landed);
                     break;
-                case Run.SimEventKind.HitBlocked:
+                case Run.SimEventKind.ShotBlocked:
                     _blocks[e.Target] = FlashTicks;
                     _sparks.Add(new Spark
                     {
@@ -56,7 +56,7 @@ public sealed class HitEffects
                         Fade = 1,
                     });
                     break;
-                case Run.SimEventKind.HitChipped:
+                case Run.SimEventKind.CoverHit:
                     _chips.Add(new Spark
                     {
                         Position = new Vector2(e.Position.X, e.Position.Y),

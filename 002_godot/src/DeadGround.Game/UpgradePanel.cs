@@ -39,6 +39,22 @@ public partial class UpgradePanel : CanvasLayer
         column.AddChild(_row);
     }
 
+    // Replaces the row's cards with the ones on offer, the way the weapon screen lists weapons.
+    public void ShowCards(ReadOnlySpan<Upgrade> cards)
+    {
+        foreach (var child in _row.GetChildren())
+        {
+            child.QueueFree();
+        }
+
+        for (var i = 0; i < cards.Length; i++)
+        {
+            _row.AddChild(BuildCard(cards[i], i));
+        }
+
+        Visible = true;
+    }
+
     public void HideCards() => Visible = false;
 
     public override void _UnhandledKeyInput(InputEvent @event)

@@ -100,7 +100,7 @@ namespace DeadGround.Game
 
         void ShowContentSource(LoadedContent loaded)
         {
-            var note = loaded.Source == ContentSource.Fallback
+            var note = loaded.Source == ContentSource.Directory
                 ? $"content {loaded.Pack.Hash:x16} from {loaded.Origin}"
                 : $"content {loaded.Pack.Hash:x16} {loaded.Origin}";
             GD.Print(note);
@@ -171,12 +171,12 @@ namespace DeadGround.Game
             {
                 _upgrades.ShowCards(_sim.OfferedCards);
             }
-            if (status == SimStatus.Dead && !_message.Visible)
+            if (status == SimStatus.PlayerDead && !_message.Visible)
             {
                 _message.Text = $"Dead in act {_sim.Act} at level {_sim.Level} · R to choose a weapon and go again";
                 _message.Visible = true;
             }
-            if (status == SimStatus.Victory && !_message.Visible)
+            if (status == SimStatus.PlayerWon && !_message.Visible)
             {
                 _message.Text = $"All three acts cleared at level {_sim.Level} · R to choose a weapon and go again";
                 _message.Visible = true;
@@ -341,6 +341,42 @@ namespace DeadGround.Game
             }
         }
 
+        // The body at its type's size, flashed and punched by a fresh hit, then what marks its kind.
+        void DrawEnemy(in WorldSnapshot snapshot, int index, Vector2 position)
+        {
+            var type = _content.Enemies[snapshot.EnemyTypes[index]];
+            var radius = type.Radius;
+            var body = Enemy;
+            if (_effects.TryHit(snapshot.EnemyIds[index], snapshot.EnemyMaxHealth[index], out var flash, out var punch))
+            {
+                body = body.Lerp(HitFlash, flash);
+                radius *= 1f + punch;
+            }
+
+            DrawCircle(position, radius, body);
+            if (type.Archetype == EnemyArchetype.Shielder)
+            {
+                DrawShield(in snapshot, index, position, radius, body);
+            }
+            if (type.Archetype == EnemyArchetype.Boss)
+            {
+                var facing = ToGodot(snapshot.EnemyHeadings[index]);
+                DrawBossBody(in snapshot, position, facing, new Vector2(-facing.Y, facing.X), radius, body);
+                DrawBossBar(in snapshot, index, position, radius);
+            }
+            DrawEliteOutline(snapshot.EnemyElites[index], position, radius);
+        }
+
+        // Faded while nothing can hurt it; the ring round it closes as the dodge comes back.
+        void DrawPlayer(in WorldSnapshot snapshot, Vector2 position)
+        {
+            var aim = ToGodot(snapshot.PlayerAim);
+            DrawCircle(position, PlayerRadius, snapshot.PlayerInvulnerable ? new Color(Player, 0.45f) : Player);
+            DrawLine(position + aim * (PlayerRadius * 0.5f), position + aim * (PlayerRadius + 10f), PlayerFire, 4f, true);
+            DrawArc(position, PlayerRadius + 5f, -Mathf.Pi / 2f, -Mathf.Pi / 2f + Mathf.Tau * snapshot.DodgeReadyFraction,
+                24, new Color(PlayerFire, 0.6f), 2f, true);
+        }
+
         // Anchored at the body and centred on its heading, as wide as the shield's arc.
         void DrawShield(in WorldSnapshot snapshot, int index, Vector2 position, float radius, Color body)
         {
@@ -428,7 +464,7 @@ namespace DeadGround.Game
         {
             switch (snapshot.BossKind)
             {
-                case BossKind.Splitter:
+                case BossKind.Harrier:
                 {
                     var spread = (facing + side) * 0.7071f * radius * 1.3f;
                     var spread2 = (facing - side) * 0.7071f * radius * 1.3f;
@@ -436,7 +472,7 @@ namespace DeadGround.Game
                     DrawLine(position - spread2, position + spread2, body, radius * 0.34f);
                     break;
                 }
-                case BossKind.Artillery:
+                case BossKind.Lancer:
                     DrawLine(position - facing * radius * 0.55f, position + facing * radius * 0.35f, body, radius * 0.85f);
                     DrawLine(position + facing * radius * 0.35f, position + facing * radius * 1.7f, body, radius * 0.32f);
                     break;
@@ -479,8 +515,8 @@ namespace DeadGround.Game
                     DrawArc(center, radius * progress, 0f, Mathf.Tau, 48, new Color(Warning, 0.2f), 10f, true);
                     break;
 
-                case BossTelegraph.Cone:
-                case BossTelegraph.RingWall:
+                case BossTelegraph.Sweep:
+                case BossTelegraph.Cut:
                 {
                     var angle = Mathf.Atan2(direction.Y, direction.X);
                     var half = Mathf.Acos(Mathf.Clamp(snapshot.TelegraphArcCosine, -1f, 1f));
@@ -488,11 +524,11 @@ namespace DeadGround.Game
                     break;
                 }
 
-                case BossTelegraph.Charge:
+                case BossTelegraph.Lunge:
                     DrawLine(center, center + direction * radius, new Color(Warning, 0.25f + 0.45f * progress), 14f, true);
                     break;
 
-                case BossTelegraph.Blink:
+                case BossTelegraph.Fissure:
                     DrawLine(center, center + direction * radius, new Color(Warning, 0.4f), 10f, true);
                     break;
 
@@ -500,26 +536,26 @@ namespace DeadGround.Game
                     DrawLine(center, center + direction * radius, new Color(Warning, 0.2f + 0.4f * progress), (snapshot.TelegraphWidth + PlayerRadius) * 2f, true);
                     break;
 
-                case BossTelegraph.SweepLance:
+                case BossTelegraph.Sweeping:
                     DrawLine(center, center + direction * radius, new Color(Warning, 0.18f + 0.35f * progress), (snapshot.TelegraphWidth + PlayerRadius) * 2f, true);
                     DrawLine(center, center + direction * radius * progress, new Color(Warning, 0.5f), 4f, true);
                     break;
 
-                case BossTelegraph.Volley:
+                case BossTelegraph.Crouch:
                     DrawLine(center, center + direction * radius, new Color(HitFlash, 0.8f), 10f, true);
                     DrawLine(center, center + direction * radius, new Color(Warning, 0.45f), (snapshot.TelegraphWidth + PlayerRadius) * 2f, true);
                     break;
 
-                case BossTelegraph.DelayedBurst:
+                case BossTelegraph.Seed:
                     DrawArc(center, radius * progress, 0f, Mathf.Tau, 40, new Color(Warning, 0.15f + 0.3f * progress), 3f, true);
                     break;
 
-                case BossTelegraph.Track:
+                case BossTelegraph.Carpet:
                     DrawLine(center, center + direction * radius, new Color(Warning, 0.12f + 0.3f * progress), snapshot.TelegraphWidth * 2f, true);
                     DrawLine(center, center + direction * radius * progress, new Color(Warning, 0.5f), 4f, true);
                     break;
 
-                case BossTelegraph.Emergence:
+                case BossTelegraph.Plant:
                     DrawArc(center, 26f + 10f * progress, 0f, Mathf.Tau, 24, new Color(Warning, 0.25f + 0.4f * progress), 3f, true);
                     break;
             }
@@ -550,7 +586,7 @@ namespace DeadGround.Game
 
                 switch (snapshot.PodStates[i])
                 {
-                    case PodState.Incoming:
+                    case PodState.Flying:
                     {
                         var start = ToGodot(snapshot.PodOrigins[i]);
                         var marked = start.Lerp(target, progress);
@@ -560,7 +596,7 @@ namespace DeadGround.Game
                         break;
                     }
 
-                    case PodState.Arming:
+                    case PodState.Armed:
                         DrawArc(target, snapshot.PodRadius, 0f, Mathf.Tau, 40, new Color(Warning, 0.45f), 2f, true);
                         DrawArc(target, snapshot.PodRadius * progress, 0f, Mathf.Tau, 40, new Color(Warning, 0.22f), 6f, true);
                         var healthFraction = snapshot.PodMaxHealth <= 0f
@@ -582,7 +618,7 @@ namespace DeadGround.Game
         {
             for (var i = 0; i < snapshot.EnemyStates.Length; i++)
             {
-                if (snapshot.EnemyStates[i] != EnemyState.Wind)
+                if (snapshot.EnemyStates[i] != EnemyState.Windup)
                 {
                     continue;
                 }
