@@ -44,6 +44,24 @@ internal sealed class Game : IDisposable
         for (var i = 0; i < ticks && until?.Invoke() != true; i++) Tree.Step();
     }
 
+    // Fires at the nearest enemy body on the screen each tick, as a person with the mouse would.
+    public void Hunt(int ticks, Func<bool> until)
+    {
+        for (var i = 0; i < ticks && !until(); i++)
+        {
+            var player = Root.DrawCalls.LastOrDefault(d => d.Shape == "circle" && d.Color == Player).From;
+            var enemies = Root.DrawCalls.Where(d => d.Shape == "circle" && d.Color == Enemy).Select(d => d.From).ToArray();
+            var target = enemies.Length == 0 ? player + Vector2.One : enemies.MinBy(e => (e - player).LengthSquared());
+            Fire(true, target);
+            Tree.Step();
+        }
+
+        Fire(false, Vector2.Zero);
+    }
+
+    public static readonly Color Enemy = new("b8414a");
+    public static readonly Color Player = new("f5efe3");
+
     public int Circles(Color colour) => Root.DrawCalls.Count(d => d.Shape == "circle" && d.Color == colour);
 
     public void Dispose()

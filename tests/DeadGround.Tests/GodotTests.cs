@@ -10,8 +10,6 @@ namespace DeadGround.Tests;
 [Collection("Godot")]
 public class GodotTests
 {
-    private static readonly Color Enemy = new("b8414a");
-
     [Fact]
     public void HitEffectsFlashFlareAndChipFromARunAndAgeAway()
     {
@@ -55,11 +53,11 @@ public class GodotTests
     {
         using var game = new Game();
         game.Tap(Key.Key1);
-        game.Wait(60 * 20, () => game.Circles(Enemy) >= 10);
+        game.Wait(60 * 20, () => game.Circles(Game.Enemy) >= 10);
 
         var enemies = int.Parse(game.Hud.Split("kills")[1].Split("enemies")[0]);
         Assert.True(enemies >= 10);
-        Assert.Equal(enemies, game.Circles(Enemy));
+        Assert.Equal(enemies, game.Circles(Game.Enemy));
     }
 
     [Fact]
