@@ -37,22 +37,7 @@ public sealed class ArenaCatalogue
     /// </summary>
     public void DrawSequence(ref Pcg32 rng, Span<int> into)
     {
-        Span<int> deck = stackalloc int[_defs.Length];
-        int dealt = 0;
-        for (int i = 0; i < into.Length; i++)
-        {
-            if (dealt == 0)
-            {
-                for (int a = 0; a < deck.Length; a++)
-                {
-                    deck[a] = a;
-                }
-                dealt = deck.Length;
-            }
-            int card = rng.NextInt(0, dealt);
-            into[i] = deck[card];
-            deck[card] = deck[dealt -= 1];
-        }
+        rng.Deal(_defs.Length, into);
         Order(into);
     }
 

@@ -40,25 +40,7 @@ public sealed class BossCatalogue
     /// Which boss each act meets: a shuffled deck, so every boss is met once before any is met
     /// twice. Driven by the given generator, so the same seed replays the same bosses.
     /// </summary>
-    public void DrawSequence(ref Pcg32 rng, Span<int> into)
-    {
-        Span<int> deck = stackalloc int[_defs.Length];
-        int dealt = 0;
-        for (int i = 0; i < into.Length; i++)
-        {
-            if (dealt == 0)
-            {
-                for (int b = 0; b < deck.Length; b++)
-                {
-                    deck[b] = b;
-                }
-                dealt = deck.Length;
-            }
-            int card = rng.NextInt(0, dealt);
-            into[i] = deck[card];
-            deck[card] = deck[dealt -= 1];
-        }
-    }
+    public void DrawSequence(ref Pcg32 rng, Span<int> into) => rng.Deal(_defs.Length, into);
 
     // The fallback: one Breaker, so a run without content still has a fight in every act.
     public static BossCatalogue Default { get; } = new(

@@ -47,4 +47,28 @@ public struct Pcg32
 	}
 
 	public float NextAngle() => NextFloat() * (2f * MathF.PI);
+
+	/// <summary>
+	/// Deals <paramref name="into"/> from a shuffled deck of <paramref name="cards"/>, dealing a
+	/// fresh deck each time one runs out, so every card comes up once before any comes up twice.
+	/// </summary>
+	public void Deal(int cards, Span<int> into)
+	{
+		Span<int> deck = stackalloc int[cards];
+		int dealt = 0;
+		for (int i = 0; i < into.Length; i++)
+		{
+			if (dealt == 0)
+			{
+				for (int a = 0; a < deck.Length; a++)
+				{
+					deck[a] = a;
+				}
+				dealt = deck.Length;
+			}
+			int card = NextInt(0, dealt);
+			into[i] = deck[card];
+			deck[card] = deck[dealt -= 1];
+		}
+	}
 }
