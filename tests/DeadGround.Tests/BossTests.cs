@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using DeadGround.Content;
 using DeadGround.Core;
 using DeadGround.Director;
@@ -33,15 +32,8 @@ public class BossTests
     [InlineData(BossKind.Seeder, new[] { 16f, 20f, 2f, 2.8f })]
     public void EachAttackHurtsAPlayerWhoStandsInIt(BossKind kind, float[] damages)
     {
-        var bosses = JsonNode.Parse(Shipped.Text("bosses"), documentOptions: Shipped.Comments)!;
-        var list = bosses["bosses"]!.AsArray();
-        for (var i = list.Count - 1; i >= 0; i--)
-        {
-            if ((string)list[i]!["kind"]! != kind.ToString()) list.RemoveAt(i);
-        }
-
         // One wave, the shipped boss health, and a player who can take the whole fight.
-        var content = Shipped.Parse(new SimConfig { PlayerMaxHealth = 1e5f }, ("bosses", bosses.ToJsonString()),
+        var content = Shipped.Parse(new SimConfig { PlayerMaxHealth = 1e5f }, ("bosses", Shipped.Only("bosses", "kind", kind.ToString())),
             ("progression", """
                 { "xpBase": 1e6, "xpExponent": 1, "cardsOffered": 3, "gemXpPerHealth": 0.5, "rarityWeights": [70, 25, 5, 0],
                   "acts": [ { "waves": 1, "bossHealth": 3000 } ] }

@@ -35,16 +35,20 @@ internal static class Shipped
 
     public static ContentPack Parse(string file, string text) => Parse(null, (file, text));
 
-    // The shipped content with only the named card in the pool, so a level-up offers just that.
-    public static ContentPack OnlyCards(string id, bool shortActs = false)
+    // A shipped file's list with only the entries whose field has the value.
+    public static string Only(string file, string field, string value)
     {
-        var doc = JsonNode.Parse(Text("upgrades"), documentOptions: Comments)!;
-        var cards = doc["upgrades"]!.AsArray();
-        for (var i = cards.Count - 1; i >= 0; i--)
+        var doc = JsonNode.Parse(Text(file), documentOptions: Comments)!;
+        var entries = doc[file]!.AsArray();
+        for (var i = entries.Count - 1; i >= 0; i--)
         {
-            if ((string)cards[i]!["id"]! != id) cards.RemoveAt(i);
+            if ((string)entries[i]![field]! != value) entries.RemoveAt(i);
         }
 
-        return Parse(null, ("upgrades", doc.ToJsonString()), ("progression", shortActs ? ShortActsText : Text("progression")));
+        return doc.ToJsonString();
     }
+
+    // The shipped content with only the named card in the pool, so a level-up offers just that.
+    public static ContentPack OnlyCards(string id, bool shortActs = false) =>
+        Parse(null, ("upgrades", Only("upgrades", "id", id)), ("progression", shortActs ? ShortActsText : Text("progression")));
 }
