@@ -10,6 +10,7 @@ public class CanvasItem : Node
 {
     private readonly List<DrawCall> _drawn = new();
     private bool _redraw;
+    private bool _drawing;
     private bool _visible = true;
 
     public bool Visible
@@ -66,8 +67,6 @@ public class CanvasItem : Node
     {
         if (_drawing) _drawn.Add(new DrawCall(shape, from, to, size, color));
     }
-
-    private bool _drawing;
 
     private protected override void OnEnter() => _redraw = true;
 

@@ -147,7 +147,7 @@ public class Viewport : Node
     private bool _handled;
 
     /// <summary>The size of the window the game is shown in.</summary>
-    internal Vector2 Size { get; set; } = new(1152f, 648f);
+    internal Vector2 Size { get; } = new(1152f, 648f);
 
     public void SetInputAsHandled() => _handled = true;
 
