@@ -1,4 +1,5 @@
 using DeadGround.Content;
+using DeadGround.Core;
 using DeadGround.Run;
 using DeadGround.Stats;
 using DeadGround.Upgrades;
@@ -69,6 +70,27 @@ public class SimTests
         Assert.True(sim.AwaitingChoice);
         Assert.Throws<ArgumentOutOfRangeException>(() => sim.ChooseUpgrade(sim.OfferedCards.Length));
         Assert.Throws<ArgumentOutOfRangeException>(() => sim.ChooseUpgrade(-1));
+    }
+
+    [Fact]
+    public void AShotStopsAtTheNearestCoverWhicheverWayItTravels()
+    {
+        // Two discs in different grid cells, both on the shot's line.
+        var cover = new CoverField(new ArenaDef("a", "a", new Vec2(1024f, 512f),
+            [CoverDef.Disc(new Vec2(100f, 100f), 20f), CoverDef.Disc(new Vec2(600f, 100f), 20f)]));
+
+        Assert.Equal(0, cover.Hit(new Vec2(0f, 100f), new Vec2(900f, 100f), 3f, out _));
+        Assert.Equal(1, cover.Hit(new Vec2(900f, 100f), new Vec2(0f, 100f), 3f, out var contact));
+        Assert.True(contact.X > 500f);
+    }
+
+    [Fact]
+    public void ConfigTimingsSetByInitializerReachTheirTicks()
+    {
+        var config = new SimConfig { DodgeDurationSeconds = 0.5f, KnockbackDecaySeconds = 0f };
+
+        Assert.Equal(30, config.DodgeDurationTicks);
+        Assert.Equal(1f, config.KnockbackDecayFraction);
     }
 
     internal static UpgradeDef Card(string id, Stat stat, Rarity rarity = Rarity.Common, int minLevel = 1,

@@ -107,9 +107,11 @@ public sealed class CoverField
         var high = new Vec2(MathF.Max(from.X, to.X) + radius, MathF.Max(from.Y, to.Y) + radius);
         CellsOf(low, high, out var minColumn, out var minRow, out var maxColumn, out var maxRow);
 
-        // Walking the cells in row-major order and each one in list order makes "the first
-        // block along the shot" depend on nothing but the layout of the data, not on how the
-        // runs were built.
+        // Every candidate is measured, since row-major cell order is not the shot's order when it
+        // travels left or up. Ties keep the first in cell and list order, so the answer depends on
+        // nothing but the layout of the data, not on how the runs were built.
+        var nearest = -1;
+        var nearestSquared = float.MaxValue;
         for (var row = minRow; row <= maxRow; row++)
         {
             var rowIndex = row * _columns;
@@ -121,16 +123,18 @@ public sealed class CoverField
                     var block = _items[i];
                     var reach = _radius[block] + radius;
                     if (Geometry.DistanceSquaredBetweenSegments(
-                        from, to, _from[block], _to[block], out var point) <= reach * reach)
+                        from, to, _from[block], _to[block], out var point) <= reach * reach
+                        && from.DistanceSquaredTo(point) < nearestSquared)
                     {
+                        nearestSquared = from.DistanceSquaredTo(point);
                         contact = point;
-                        return block;
+                        nearest = block;
                     }
                 }
             }
         }
 
-        return -1;
+        return nearest;
     }
 
     /// <summary>Is <paramref name="point"/> inside any block, fattened by <paramref name="radius"/>?</summary>

@@ -30,24 +30,14 @@ public sealed class SimConfig
     public int ProjectileCapacity { get; init; } = 2048;
     public int ShellCapacity { get; init; } = 256;
 
-    public int DodgeDurationTicks { get; }
-    public int DodgeInvulnerableTicks { get; }
-    public int DodgeCooldownTicks { get; }
-    public int HitInvulnerableTicks { get; }
-    public float AccelerationFraction { get; }
-    public float DecelerationFraction { get; }
-    public float KnockbackDecayFraction { get; }
-
-    public SimConfig()
-    {
-        AccelerationFraction = ApproachFraction(AccelerationSeconds);
-        DecelerationFraction = ApproachFraction(DecelerationSeconds);
-        KnockbackDecayFraction = ApproachFraction(KnockbackDecaySeconds);
-        DodgeDurationTicks = Ticks.FromSeconds(DodgeDurationSeconds).Value;
-        DodgeInvulnerableTicks = Ticks.FromSeconds(DodgeInvulnerableSeconds).Value;
-        DodgeCooldownTicks = Ticks.FromSeconds(DodgeCooldownSeconds).Value;
-        HitInvulnerableTicks = Ticks.FromSeconds(HitInvulnerableSeconds).Value;
-    }
+    // Worked out on each read, so that timings set by an initializer reach them.
+    public int DodgeDurationTicks => Ticks.FromSeconds(DodgeDurationSeconds).Value;
+    public int DodgeInvulnerableTicks => Ticks.FromSeconds(DodgeInvulnerableSeconds).Value;
+    public int DodgeCooldownTicks => Ticks.FromSeconds(DodgeCooldownSeconds).Value;
+    public int HitInvulnerableTicks => Ticks.FromSeconds(HitInvulnerableSeconds).Value;
+    public float AccelerationFraction => ApproachFraction(AccelerationSeconds);
+    public float DecelerationFraction => ApproachFraction(DecelerationSeconds);
+    public float KnockbackDecayFraction => ApproachFraction(KnockbackDecaySeconds);
 
     private static float ApproachFraction(float settleSeconds) =>
         settleSeconds <= 0f ? 1f : 1f - DeterministicMath.Exp(-(1f / 60f) / (settleSeconds / 3f));
