@@ -123,10 +123,15 @@ public sealed class CoverField
                     var block = _items[i];
                     var reach = _radius[block] + radius;
                     if (Geometry.DistanceSquaredBetweenSegments(
-                        from, to, _from[block], _to[block], out var point) <= reach * reach
-                        && from.DistanceSquaredTo(point) < nearestSquared)
+                        from, to, _from[block], _to[block], out var point) > reach * reach)
                     {
-                        nearestSquared = from.DistanceSquaredTo(point);
+                        continue;
+                    }
+
+                    var along = from.DistanceSquaredTo(point);
+                    if (along < nearestSquared)
+                    {
+                        nearestSquared = along;
                         contact = point;
                         nearest = block;
                     }
