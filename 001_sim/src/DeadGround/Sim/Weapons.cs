@@ -330,6 +330,7 @@ public sealed partial class Sim
     private void UpdateEnemies()
     {
         var range = _content.Enemies.MaxRadius * 2f + 2f;
+        var knockbackDecay = _config.KnockbackDecayFraction;
 
         for (var i = 0; i < _enemies.Count; i++)
         {
@@ -355,7 +356,7 @@ public sealed partial class Sim
                 _ => chase * _enemies.Speed[i],
             };
 
-            _enemies.Knockback[i] = Vec2.Lerp(_enemies.Knockback[i], Vec2.Zero, _config.KnockbackDecayFraction);
+            _enemies.Knockback[i] = Vec2.Lerp(_enemies.Knockback[i], Vec2.Zero, knockbackDecay);
 
             // A dashing charger and the boss push through the crowd.
             var separation = _enemies.State[i] == EnemyState.Dash || def.Archetype == EnemyArchetype.Boss
