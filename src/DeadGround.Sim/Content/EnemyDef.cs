@@ -10,24 +10,24 @@ namespace DeadGround.Content;
 /// on load so the simulation never converts them at runtime.
 /// </summary>
 public readonly record struct EnemyTuning(
-    int TurnIntervalTicks = 0,    // Turrel: ticks between heading steps
-    float TurnRadians = 0.0f,     // Turrel: heading delta per step
-    float StandoffRange = 0.0f,   // Turrel: keeps shelling from this far out
-    int AttackIntervalTicks = 0,  // Turrel: ticks between shells
-    float ShellSpeed = 0.0f,      // Turrel: shell speed
-    float ShellDamage = 0.0f,     // Turrel: shell damage
-    float ShellBlastRadius = 0.0f,// Turrel: shell blast radius
-    float TriggerRange = 0.0f,    // ChargeSplit: arms when this close
-    int WindupTicks = 0,          // ChargeSplit: single stationary spark beat
-    float DashSpeed = 0.0f,       // ChargeSplit: straight-line commit speed
-    int DashTicks = 0,            // ChargeSplit: single commit window
-    int RecoverTicks = 0,         // ChargeSplit: single recovery gap
-    int SplitCount = 0,           // ChargeSplit: children spawned on death
-    float SplitScale = 0.0f,      // ChargeSplit: child size relative to parent
-    float OrbitRadius = 0.0f,     // Shielded: aura radius
-    float OrbitBias = 0.0f,       // Shielded: minimum fraction of turrel turn speed
-    float ShieldArcCosine = 0.0f, // Shielded: cos(half arc) blocked
-    float ShieldTurnRadians = 0.0f) // Shielded: facing turn rate per tick
+    int TurnIntervalTicks = 0,    // Runner: ticks between wobble draws
+    float TurnRadians = 0.0f,     // Runner: widest wobble off the chase
+    float StandoffRange = 0.0f,   // Lobber: keeps shelling from this far out
+    int AttackIntervalTicks = 0,  // Lobber, Orbiter: ticks between shells
+    float ShellSpeed = 0.0f,      // Lobber, Orbiter: shell speed
+    float ShellDamage = 0.0f,     // Lobber, Orbiter: shell damage
+    float ShellBlastRadius = 0.0f,// Lobber: shell blast radius
+    float TriggerRange = 0.0f,    // Charger: arms when this close
+    int WindupTicks = 0,          // Charger: single stationary spark beat
+    float DashSpeed = 0.0f,       // Charger: straight-line commit speed
+    int DashTicks = 0,            // Charger: single commit window
+    int RecoverTicks = 0,         // Charger: single recovery gap
+    int SplitCount = 0,           // Splitter: children spawned on death
+    float SplitScale = 0.0f,      // Splitter: child size relative to parent
+    float OrbitRadius = 0.0f,     // Orbiter: orbit radius
+    float OrbitBias = 0.0f,       // Orbiter: pull back toward the orbit radius
+    float ShieldArcCosine = 0.0f, // Shielder: cos(half arc) blocked
+    float ShieldTurnRadians = 0.0f) // Shielder: facing turn rate per tick
 {
     public static float ArcCosine(float degrees) =>
         degrees <= 0.0f ? 0.0f : DeterministicMath.Cos(degrees * MathF.PI / 180.0f);

@@ -13,7 +13,7 @@ public enum WeaponKind
 }
 
 /// <summary>
-/// A starting weapon: how the player's shots leave the gun. The slot is the unit of loot (C-005, Q-030).
+/// A starting weapon: how the player's shots leave the gun. The slot is the unit of loot.
 /// </summary>
 public sealed record WeaponDef(
     string Id,
@@ -35,7 +35,7 @@ public sealed record WeaponDef(
 }
 
 /// <summary>
-/// The starting roster, one verb each. Forcing choice over optimisation (A-002, C-008): no weapon obsoletes another.
+/// The starting roster, one verb each. Forcing choice over optimisation: no weapon obsoletes another.
 /// </summary>
 public sealed class WeaponCatalogue
 {

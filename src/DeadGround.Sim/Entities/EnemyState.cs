@@ -5,19 +5,19 @@ namespace DeadGround.Entities;
 /// </summary>
 public enum EnemyState : byte
 {
-    Chase,     // drifter / runner / splitter
+    Chase,     // every archetype until it acts
     Standoff,  // lobber keeping range
-    Windup,    // charger / lobber telegraph
-    Dash,      // charger / runner committed move
-    Recover,   // charger / lobber post-action vulnerability
+    Windup,    // charger telegraph
+    Dash,      // charger committed move
+    Recover,   // charger post-action vulnerability
     Orbit,     // orbiter
 }
 
-/// <summary>Elite variants (epic 11): named affix, +50% size, HP, stronger reward.</summary>
+/// <summary>Elite variants: a named affix, more health, and a higher spawn cost.</summary>
 public enum EnemyElite : byte
 {
     None,
-    Armoured,   // front 120° arc reduced by 35%
-    Hasted,     // +35% move, -15% size
+    Armoured,   // every hit reduced by a flat amount
+    Hasted,     // moves faster
     Splitting,  // splits on death
 }

@@ -10,12 +10,12 @@ public enum BossTelegraph
     Slam,    // Breaker: ground slam
     Sweep,   // Breaker: ground sweep arc
     Fissure, // Breaker: ground fissure line
-    Lunge,   // Harrier: lunge
-    Crouch,  // Harrier: pre-lunge telegraph
-    Seed,    // Seeder: egg drop in the crossfire corridors
-    Carpet,  // Seeder: row-carpet pulses from the paired beams
-    Cut,     // Lancer: lane-sweep beams across the stage
-    Plant,   // Lancer: stationary fan beams from the plants (beam shooters)
-    Lance,   // Lancer: the plant's 2.2 s aimed lance
-    Sweeping, // Lancer: arena-wide sweep-chase beam
+    Lunge,   // Breaker: phase-two lunge
+    Crouch,  // Harrier: pre-dash telegraph
+    Seed,    // Seeder: a volley of pods at the player
+    Carpet,  // Seeder: a carpet of pods along its heading
+    Cut,     // Harrier: a close cut over an arc
+    Plant,   // Harrier: a planted pause that turns its orbit round
+    Lance,   // Lancer: the aimed lance
+    Sweeping, // Lancer: the phase-two lance sweeping across the player
 }

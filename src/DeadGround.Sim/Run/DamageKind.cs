@@ -1,13 +1,13 @@
 namespace DeadGround.Run;
 
-/// <summary>Who a player hit is from — drives how much of a dodge-window immunity boss hits get (Armoured
-/// Mask trims boss hits by 50%, but never nullifies them: Themes — boss difficulty preserved).</summary>
+/// <summary>What kind of blow a player hit is. The hooks on incoming damage read it: only a touch
+/// can be outrun.</summary>
 public enum DamageKind
 {
-    /// <summary>An enemy touched the player — full dodge-window immunity.</summary>
+    /// <summary>An enemy touched the player.</summary>
     Contact,
-    /// <summary>A boss bolt/lunge/sweep/fissure — trimmed by Armoured Mask, not nullified.</summary>
+    /// <summary>Something that flew straight at the player: a bolt, a pin or a lance.</summary>
     Bolt,
-    /// <summary>A boss blast (spore, slam, fissure tip) — the same trimmed fraction as a bolt.</summary>
+    /// <summary>A blast: a shell, a slam, a swing, a dash, a crack or a pod.</summary>
     Blast,
 }

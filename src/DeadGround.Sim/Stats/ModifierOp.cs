@@ -10,6 +10,6 @@ public enum ModifierOp
     Flat,
     /// <summary>Summed together across all modifiers, then applied once as a multiplier.</summary>
     AdditivePercent,
-    /// <summary>Each one multiplies independently; composition order does not matter .</summary>
+    /// <summary>Each one multiplies independently; composition order does not matter.</summary>
     Multiplicative,
 }

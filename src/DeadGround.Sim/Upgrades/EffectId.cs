@@ -2,7 +2,7 @@ namespace DeadGround.Upgrades;
 
 /// <summary>
 /// The closed set of special behaviours. Effects are not boolean flags but composable behaviour
-/// components with event hooks; new mechanics are additions here, never rewrites (C-005, Q-026, Q-030).
+/// components with event hooks; new mechanics are additions here, never rewrites.
 /// </summary>
 public enum EffectId
 {

@@ -1,6 +1,6 @@
 namespace DeadGround.Upgrades;
 
-/// <summary>Epic 9: Offence, Defence, Mobility, Utility, Transformative.</summary>
+/// <summary>Offence, Defence, Mobility, Utility, Transformative.</summary>
 public enum UpgradeCategory
 {
     Offence,
