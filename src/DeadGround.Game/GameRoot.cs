@@ -161,9 +161,8 @@ namespace DeadGround.Game
             {
                 return;
             }
-            var sim = _sim;
             var input = ReadInput();
-            var status = sim.Step(in input);
+            var status = _sim.Step(in input);
             CaptureForInterpolation();
             ConsumeEvents();
 
@@ -262,7 +261,7 @@ namespace DeadGround.Game
         // Exponential approach per 60 Hz tick whose time constant is a third of `settleSeconds`:
         // after that many seconds the offset has closed to within 5% of its target.
         static float ApproachFraction(float settleSeconds)
-            => 1f - Mathf.Exp(-(1f / 60f) / (settleSeconds / 3f));
+            => 1f - Mathf.Exp(-Ticks.Dt / (settleSeconds / 3f));
 
         public override void _Process(double delta)
         {
@@ -626,7 +625,7 @@ namespace DeadGround.Game
                 var from = ToGodot(snapshot.EnemyPositions[i]);
                 var target = ToGodot(snapshot.PlayerPosition);
                 var direction = (target - from).Normalized();
-                var reach = type.Tuning.DashSpeed * type.Tuning.DashTicks / 60f;
+                var reach = type.Tuning.DashSpeed * type.Tuning.DashTicks / Ticks.PerSecond;
                 DrawLine(from, from + direction * reach, new Color(Warning, 0.35f), 6f, true);
             }
         }

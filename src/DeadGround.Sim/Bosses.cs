@@ -624,13 +624,13 @@ public sealed partial class Sim
 
         if (_boss.Action == BossAction.Lunge)
         {
-            var lifted = _boss.Locked * (tuning.LungeDistance / (_boss.ActionTicks * Ticks.Dt));
+            var lunge = _boss.Locked * (tuning.LungeDistance / (_boss.ActionTicks * Ticks.Dt));
             if (_boss.ActionLeft <= 0)
             {
                 _boss.Action = BossAction.None;
             }
 
-            return lifted;
+            return lunge;
         }
 
         if (_boss.Action == BossAction.Strike)
@@ -988,7 +988,7 @@ public sealed partial class Sim
         BossesKilled++;
     }
 
-    // The boss's own ride on pool swap-removal, so its slot follows it.
+    // The pool's swap-removal moves the boss too, so its slot follows it.
     private void NoteBossMoved(int from, int to)
     {
         if (_boss.Index == from)

@@ -129,16 +129,16 @@ public sealed partial class Sim
         _weapon = content.Weapons[_weaponIndex];
         _rng = new RunRng(seed);
 
-        // The stage order is drawn first, from the stage stream, so the first
+        // The arena order is drawn first, from the arena stream, so the first
         // draw on it is stable.
         _arenaSequence = new int[content.Progression.Acts.Count];
         content.Arenas.DrawSequence(ref _rng.Stream(RngStream.Arena), _arenaSequence);
         if (arena >= 0)
         {
-            var fixedHome = Math.Clamp(arena, 0, content.Arenas.Count - 1);
+            var fixedArena = Math.Clamp(arena, 0, content.Arenas.Count - 1);
             for (var i = 0; i < _arenaSequence.Length; i++)
             {
-                _arenaSequence[i] = fixedHome;
+                _arenaSequence[i] = fixedArena;
             }
         }
 
@@ -146,7 +146,7 @@ public sealed partial class Sim
         _arena = content.Arenas[ArenaIndex];
         _cover = content.Arenas.CoverFor(ArenaIndex);
 
-        // The boss stage is drawn right after, from its own stream, so the
+        // The boss order is drawn right after, from its own stream, so the
         // first draw on that stream is stable however the other streams grow.
         _bossSequence = new int[content.Progression.Acts.Count];
         content.Bosses.DrawSequence(ref _rng.Stream(RngStream.Boss), _bossSequence);
@@ -1084,7 +1084,7 @@ public sealed partial class Sim
     public WavePhase WavePhase => _director.Phase;
     public int WaveClock => _director.Clock;
 
-    // The boss stage: one chosen boss per act, in order.
+    // The boss order: one chosen boss per act, in order.
     public ReadOnlySpan<int> Bosses => _bossSequence;
 
     public int LastDamageType => _lastDamageType;

@@ -198,16 +198,16 @@ public sealed partial class Sim
 
         for (var i = 0; i < found; i++)
         {
-            var at = _blast[i];
-            if (_enemies.Health[at] <= 0f)
+            var enemy = _blast[i];
+            if (_enemies.Health[enemy] <= 0f)
             {
                 continue;
             }
 
-            var each = radius + _enemies.Radius[at];
-            if (_enemies.Position[at].DistanceSquaredTo(centre) <= each * each)
+            var reach = radius + _enemies.Radius[enemy];
+            if (_enemies.Position[enemy].DistanceSquaredTo(centre) <= reach * reach)
             {
-                HurtEnemy(at, damage, Vec2.Zero);
+                HurtEnemy(enemy, damage, Vec2.Zero);
             }
         }
     }
@@ -248,9 +248,9 @@ public sealed partial class Sim
             return;
         }
 
-        var liftable = _config.KnockbackSpeed * MathF.Max(0f, 1f - resistance);
+        var cap = _config.KnockbackSpeed * MathF.Max(0f, 1f - resistance);
         _enemies.Knockback[index] =
-            (_enemies.Knockback[index] + knockback * liftable).LimitLength(liftable);
+            (_enemies.Knockback[index] + knockback * cap).LimitLength(cap);
     }
 
     // True when a shielder is hit from the front. Zero travel is direct
@@ -725,11 +725,9 @@ public sealed partial class Sim
     {
         var roll = rng.NextFloat();
         var pick = rng.NextInt(0, 3);
-        var elite = roll < _content.Enemies.Elites.ChanceAt(Ticks.MinutesAt(_director.Clock))
+        return roll < _content.Enemies.Elites.ChanceAt(Ticks.MinutesAt(_director.Clock))
             ? (EnemyElite)(1 + pick)
             : EnemyElite.None;
-
-        return elite;
     }
 
     // What an enemy counts against the director's budget: elites cost more.

@@ -5,8 +5,8 @@ namespace DeadGround.Game.Arenas;
 /// <summary>
 /// One chunk of authored cover, placed in an arena.
 ///
-/// The shape is this origin with up to two connected cells. A one-cell block is a
-/// disc; a two-cell piece is a line with a round end on either side of it.
+/// The shape is this origin and at most one more point. A one-point block is a
+/// disc; a two-point piece is a line with a round end on either side of it.
 /// </summary>
 [Tool]
 public partial class CoverBlock : Node2D
@@ -14,7 +14,7 @@ public partial class CoverBlock : Node2D
     [Export] public float Radius { get; set; } = 60f;
 
     /// The position of the first child if it is a Node2D; its presence is what makes the
-    /// cover two-cell. Zero otherwise.
+    /// cover two-point. Zero otherwise.
     public Vector2 Tail => GetChildCount() > 0 && GetChild(0) is Node2D c ? c.Position : Vector2.Zero;
 
     static readonly Color Body = new("2a3547");

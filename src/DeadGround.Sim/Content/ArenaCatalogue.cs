@@ -5,7 +5,7 @@ using DeadGround.Core;
 namespace DeadGround.Content;
 
 /// <summary>
-/// The playfields the crowd votes over.
+/// The playfields a run is played on.
 /// </summary>
 public sealed class ArenaCatalogue
 {

@@ -371,7 +371,7 @@ public static partial class ContentParser
         var sweep = Require(element, "sweep", "bosses.json");
         var fissure = Require(element, "fissure", "bosses.json");
         var fracture = Require(element, "fracture", "bosses.json");
-        var charge = Require(element, "lunge", "bosses.json");
+        var lunge = Require(element, "lunge", "bosses.json");
 
         return new BossTuning(
             TicksOf(slam, "intervalSeconds"),
@@ -402,9 +402,9 @@ public static partial class ContentParser
             Number(fracture, "radius"),
             Number(fracture, "damage"),
 
-            TicksOf(charge, "intervalSeconds"),
-            TicksOf(charge, "seconds"),
-            Number(charge, "distance"));
+            TicksOf(lunge, "intervalSeconds"),
+            TicksOf(lunge, "seconds"),
+            Number(lunge, "distance"));
     }
 
     private static BossTuning HarrierTuning(JsonElement element)

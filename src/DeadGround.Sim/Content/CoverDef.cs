@@ -15,8 +15,8 @@ public readonly record struct CoverDef(Vec2 From, Vec2 To, float Radius)
 /// One playfield, as static data. The cover geometry is reachable from Cover directly.
 /// </summary>
 /// <remarks>
-/// `Enclosure` orders the rotation: 0 is a clean read the crowd can score, larger values
-/// bury routes in cover. The rotation plays low to high.
+/// `Enclosure` orders the rotation: 0 is open ground, larger values bury routes in
+/// cover. The rotation plays low to high.
 /// </remarks>
 public sealed record ArenaDef(
     string Id,

@@ -110,7 +110,7 @@ public sealed class DirectorDef
 
     /// <summary>The budget at <paramref name="tick"/>.</summary>
     public float BudgetAtTick(int tick)
-        => BudgetAt(tick / 3600f);
+        => BudgetAt(Ticks.MinutesAt(tick));
 
     /// <summary>The shipped setting: slow at first, steepening over time.</summary>
     public static DirectorDef Default { get; } = new(

@@ -34,7 +34,7 @@ public readonly record struct EnemyTuning(
 
     /// <summary>Converts a per-second angular rate to radians per tick.</summary>
     public static float RadiansPerTick(float degreesPerSecond) =>
-        degreesPerSecond * MathF.PI / 180.0f * (1.0f / 60.0f);
+        degreesPerSecond * MathF.PI / 180.0f * Ticks.Dt;
 }
 
 /// <summary>

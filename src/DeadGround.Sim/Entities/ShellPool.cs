@@ -56,11 +56,10 @@ public sealed class ShellPool
 
 		Vec2 to = target - position;
 		int flight = Math.Max(1, (int)MathF.Round(to.Length / MathF.Max(speed, 1f) * Ticks.PerSecond));
-		float dt = 1f / Ticks.PerSecond;
 
 		int i = Count++;
 		Position[i] = position;
-		Velocity[i] = to / (flight * dt);
+		Velocity[i] = to / (flight * Ticks.Dt);
 		Target[i] = target;
 		Damage[i] = damage;
 		BlastRadius[i] = blastRadius;

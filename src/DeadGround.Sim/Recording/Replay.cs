@@ -19,7 +19,7 @@ public readonly record struct Checkpoint(int Tick, ulong Hash);
 /// A recorded run: the seed, the content it ran against, the weapon and arena, the inputs, the upgrade
 /// choices, and occasional state hashes to verify a playback against.
 ///
-/// The weapon and the arena are part of the demo, because changing either changes the run from its very
+/// The weapon and the arena are part of the replay, because changing either changes the run from its very
 /// first tick; a recording that ignored either would drift everywhere.
 /// </summary>
 public sealed class Replay(

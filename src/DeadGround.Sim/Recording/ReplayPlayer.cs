@@ -33,7 +33,7 @@ public static class ReplayPlayer
             throw new ContentException(
                 $"This replay was recorded against content {replay.ContentHash:x16}, not {content.Hash:x16}.");
 
-        // The weapon and the arena chosen at the stand are run setup, not input, so they must be put back
+        // The weapon and the arena chosen before the run are run setup, not input, so they must be put back
         // before the first tick or the two never run the same game.
         var sim = new Sim(replay.Seed, content, replay.Weapon, replay.Arena);
         var checkpoint = 0;

@@ -40,5 +40,5 @@ public sealed class SimConfig
     public float KnockbackDecayFraction => ApproachFraction(KnockbackDecaySeconds);
 
     private static float ApproachFraction(float settleSeconds) =>
-        settleSeconds <= 0f ? 1f : 1f - DeterministicMath.Exp(-(1f / 60f) / (settleSeconds / 3f));
+        settleSeconds <= 0f ? 1f : 1f - DeterministicMath.Exp(-Ticks.Dt / (settleSeconds / 3f));
 }

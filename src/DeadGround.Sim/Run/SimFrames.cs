@@ -62,6 +62,6 @@ public sealed class RunResult
     public IReadOnlyList<TakenUpgrade> Upgrades { get; }
     public IReadOnlyList<int> Arenas { get; }
     public int ActsCleared { get; }
-    public float Minutes => Ticks / 3600f;
+    public float Minutes => Core.Ticks.MinutesAt(Ticks);
     public bool Won => Outcome == SimStatus.PlayerWon;
 }

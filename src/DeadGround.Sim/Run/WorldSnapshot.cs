@@ -35,7 +35,7 @@ public readonly ref struct WorldSnapshot
     public required ReadOnlySpan<EnemyElite> EnemyElites { get; init; }
     public required ReadOnlySpan<Vec2> EnemyHeadings { get; init; }
 
-    // Incoming howitzer shells
+    // Shells and bolts, the player's and the enemies'
     public required ReadOnlySpan<Vec2> ShellPositions { get; init; }
     public required ReadOnlySpan<Vec2> ShellTargets { get; init; }
     public required ReadOnlySpan<Vec2> ShellVelocities { get; init; }
@@ -43,14 +43,14 @@ public readonly ref struct WorldSnapshot
     public required ReadOnlySpan<int> ShellTicksLeft { get; init; }
     public required ReadOnlySpan<bool> ShellDirect { get; init; }
 
-    // Enemy projectiles
+    // The player's shots
     public required ReadOnlySpan<Vec2> ProjectilePositions { get; init; }
     public required ReadOnlySpan<Vec2> ProjectileVelocities { get; init; }
 
     // Experience gems
     public required ReadOnlySpan<Vec2> GemPositions { get; init; }
 
-    // Cover zones (each a capsule segment)
+    // Cover (each a capsule segment)
     public required ReadOnlySpan<Vec2> CoverFrom { get; init; }
     public required ReadOnlySpan<Vec2> CoverTo { get; init; }
     public required ReadOnlySpan<float> CoverRadii { get; init; }

@@ -6,7 +6,7 @@ public readonly record struct Modifier(Stat Stat, ModifierOp Op, float Value, in
 
 public sealed class StatBlock
 {
-    private const int StatCount = 17;
+    private const int StatCount = StatExtensions.Count;
 
     private readonly float[] _base = new float[StatCount];
     private readonly float[] _final = new float[StatCount];

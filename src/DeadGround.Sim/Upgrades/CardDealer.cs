@@ -7,7 +7,7 @@ namespace DeadGround.Upgrades;
 /// Rolls the cards a level-up offers. Gated by level, by remaining stacks and
 /// by what the player already has; weighted by rarity; no duplicates within a deal.
 ///
-/// Uses only the rng it is handed and never reaches into zone state, so a deal is a
+/// Uses only the rng it is handed and never reaches into run state, so a deal is a
 /// function of the rng state and nothing else.
 /// </summary>
 public sealed class CardDealer

@@ -13,7 +13,7 @@ namespace DeadGround.Upgrades;
 /// </summary>
 public sealed record HookDef(HookKind On, EffectId Effect, EffectParams Params);
 
-/// <summary>One hook as a zone fires it, with the card it came from.</summary>
+/// <summary>One hook as a run fires it, with the card it came from.</summary>
 public readonly record struct ActiveHook(EffectId Effect, EffectParams Params, int SourceId);
 
 // What each effect responds to and the names of the numbers it reads, in slot order.
