@@ -285,21 +285,21 @@ public sealed partial class Sim
         if (_enemies.Elite[index] == EnemyElite.Splitting)
         {
             var elites = _content.Enemies.Elites;
-            Leave(at, _content.Enemies.IndexOf(elites.SplitInto), elites.SplitCount, 1f, 0);
+            ScatterSplits(at, _content.Enemies.IndexOf(elites.SplitInto), elites.SplitCount, 1f, 0);
         }
 
         // Only the first generation splits.
         var tuning = _content.Enemies[type].Tuning;
         if (tuning.SplitCount > 0 && _enemies.Generation[index] == 0)
         {
-            Leave(at, type, tuning.SplitCount, tuning.SplitScale, 1);
+            ScatterSplits(at, type, tuning.SplitCount, tuning.SplitScale, 1);
         }
 
         FireHooks(HookKind.EnemyKilled, at, Vec2.Zero, 0f, index);
     }
 
     // Scatters split-off enemies in a ring round a death point, out of cover.
-    private void Leave(Vec2 at, int type, int count, float scale, byte generation)
+    private void ScatterSplits(Vec2 at, int type, int count, float scale, byte generation)
     {
         if (type < 0 || count <= 0)
         {
