@@ -599,7 +599,8 @@ public sealed partial class Sim
     }
 
     // Commits to an action. A lunge covers its distance over its whole
-    // length, whatever the tuning makes that length.
+    // length, whatever the tuning makes that length; it moves from the tick
+    // it starts on, which is the first of that length.
     private Vec2 Begin(BossAction action, int ticks, Vec2 facing)
     {
         _boss.Action = action;
@@ -609,6 +610,11 @@ public sealed partial class Sim
 
         if (action == BossAction.Lunge)
         {
+            if (--_boss.ActionLeft <= 0)
+            {
+                _boss.Action = BossAction.None;
+            }
+
             var tuning = _content.Bosses[_boss.Def].Tuning;
             return facing * (tuning.LungeDistance / (_boss.ActionTicks * Ticks.Dt));
         }

@@ -24,6 +24,14 @@ public class BossTests
         return input with { Move = offset.Normalized(Vec2.Right) * Math.Clamp((wanted - offset.Length) / 30f, -1f, 1f) };
     }
 
+    // One act of one wave, then the one boss of the kind, and no level-ups.
+    private static ContentPack OneBoss(BossKind kind, float playerHealth, int bossHealth) =>
+        Shipped.Parse(new SimConfig { PlayerMaxHealth = playerHealth }, ("bosses", Shipped.Only("bosses", "kind", kind.ToString())),
+            ("progression", $$"""
+                { "xpBase": 1e6, "xpExponent": 1, "cardsOffered": 3, "gemXpPerHealth": 0.5, "rarityWeights": [70, 25, 5, 0],
+                  "acts": [ { "waves": 1, "bossHealth": {{bossHealth}} } ] }
+                """));
+
     // Every attack's damage, phase one and phase two, as bosses.json gives it; the hazard's is per beat.
     [Theory]
     [InlineData(BossKind.Breaker, new[] { 18f, 24f, 14f, 19f, 15f, 12f })]
@@ -32,13 +40,8 @@ public class BossTests
     [InlineData(BossKind.Seeder, new[] { 16f, 20f, 2f, 2.8f })]
     public void EachAttackHurtsAPlayerWhoStandsInIt(BossKind kind, float[] damages)
     {
-        // One wave, the shipped boss health, and a player who can take the whole fight.
-        var content = Shipped.Parse(new SimConfig { PlayerMaxHealth = 1e5f }, ("bosses", Shipped.Only("bosses", "kind", kind.ToString())),
-            ("progression", """
-                { "xpBase": 1e6, "xpExponent": 1, "cardsOffered": 3, "gemXpPerHealth": 0.5, "rarityWeights": [70, 25, 5, 0],
-                  "acts": [ { "waves": 1, "bossHealth": 3000 } ] }
-                """));
-        var sim = new Sim(1, content);
+        // The shipped boss health, and a player who can take the whole fight.
+        var sim = new Sim(1, OneBoss(kind, 1e5f, 3000));
         var hurt = new HashSet<float>();
 
         for (var t = 0; t < 60 * 60 * 3 && sim.Status == SimStatus.Running; t++)
@@ -52,6 +55,38 @@ public class BossTests
 
         Assert.Equal(SimStatus.PlayerWon, sim.Status);
         Assert.All(damages, damage => Assert.Contains(damage, hurt));
+    }
+
+    // Shot down to phase two and then only run from, the Breaker moves by nothing but its lunges,
+    // each its tuned distance from the tick it starts on to the tick it ends on.
+    [Fact]
+    public void ABreakersLungeCoversItsDistanceAndNoMore()
+    {
+        var content = OneBoss(BossKind.Breaker, 1e5f, 3000);
+        var sim = new Sim(1, content, 0, 0);
+        var lunges = new List<float>();
+        var from = Vec2.Zero;
+        var start = Vec2.Zero;
+        var lunging = false;
+
+        while (lunges.Count < 3 && sim.Status == SimStatus.Running && sim.Tick < 60 * 60 * 3)
+        {
+            if (sim.BossAlive) from = sim.Snapshot().EnemyPositions[sim.BossIndex];
+            sim.Step(Play.AtNearest(sim) with { Fire = !sim.BossAlive || sim.Snapshot().BossPhase < 2 });
+            if (!sim.BossAlive) continue;
+
+            var snapshot = sim.Snapshot();
+            var now = snapshot.Telegraph == BossTelegraph.Lunge;
+            if (now && !lunging) start = from;
+            if (lunging && !now) lunges.Add((snapshot.EnemyPositions[sim.BossIndex] - start).Length);
+            lunging = now;
+        }
+
+        Assert.Equal(3, lunges.Count);
+        Assert.Equal(300f, content.Bosses[0].Tuning.LungeDistance);
+
+        // The first lunge may still carry the knockback of the last shots.
+        Assert.All(lunges.Skip(1), moved => Assert.InRange(moved, 299.5f, 300.5f));
     }
 
     [Fact]
