@@ -966,7 +966,9 @@ public sealed partial class Sim
             return;
         }
 
-        if (_boss.Index >= 0 || Status == SimStatus.AwaitingBossReward)
+        // A death or a choice earlier in the tick stands; the act ends once
+        // the run goes on.
+        if (_boss.Index >= 0 || Status != SimStatus.Running)
         {
             return;
         }
@@ -975,9 +977,15 @@ public sealed partial class Sim
     }
 
     // The boss is down: the floor is swept, and the run is won or moves on.
+    // A level the sweep brings deals its cards first, and the act ends after.
     private void EndAct()
     {
         SweepFloor();
+        if (Status != SimStatus.Running)
+        {
+            return;
+        }
+
         _enemies.Clear();
         _projectiles.Clear();
         _shells.Clear();

@@ -89,6 +89,20 @@ public class BossTests
         Assert.All(lunges.Skip(1), moved => Assert.InRange(moved, 299.5f, 300.5f));
     }
 
+    // A pin lands the killing blow in the tick the player's last shot brings the Lancer down: the
+    // act does not end, and its floor is not swept.
+    [Fact]
+    public void APlayerKilledInTheTickTheBossFallsLosesTheRun()
+    {
+        var sim = new Sim(7, OneBoss(BossKind.Lancer, 333f, 300), 1, 0);
+        Play.Until(sim, s => s.BossesKilled > 0, 60 * 60 * 2, kite: false);
+
+        Assert.Equal(1, sim.BossesKilled);
+        Assert.Equal(SimStatus.PlayerDead, sim.Status);
+        Assert.Equal(0, sim.Result().ActsCleared);
+        Assert.True(sim.GemCount > 0);
+    }
+
     [Fact]
     public void ABossInEveryActAndEveryKindOverAFewSeeds()
     {
@@ -128,6 +142,9 @@ public class BossTests
 
         Assert.Equal(SimStatus.AwaitingBossReward, sim.Status);
         Assert.All(sim.OfferedCards.ToArray(), card => Assert.True(card.Rarity >= Rarity.Epic));
+
+        // Every level has dealt its cards, the one the boss's gems bring included.
+        Assert.Equal(sim.Level - 1, sim.Result().Upgrades.Count);
 
         sim.ChooseUpgrade(0);
         Assert.Equal(2, sim.Act);
